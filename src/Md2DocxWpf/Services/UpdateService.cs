@@ -19,6 +19,7 @@ public sealed class UpdateService
 {
     public const string ToolName = "markdown-to-docx";
     public const string UpdateBaseUrl = "https://update.example";
+    private const string UpdateUrlEnvironmentVariable = "MARKDOWN_TO_DOCX_UPDATE_URL";
 
     private const string AppDataDirectoryName = "MarkdownToDocx";
     private const int HttpTimeoutSeconds = 20;
@@ -46,7 +47,10 @@ public sealed class UpdateService
         });
     }
 
-    public string LatestManifestUrl => $"{UpdateBaseUrl}/{ToolName}/latest.json";
+    public string LatestManifestUrl => $"{BaseUrl}/{ToolName}/latest.json";
+
+    private static string BaseUrl =>
+        Environment.GetEnvironmentVariable(UpdateUrlEnvironmentVariable) is { Length: > 0 } url ? url : UpdateBaseUrl;
 
     public string AppDataDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppDataDirectoryName);
@@ -209,7 +213,7 @@ public sealed class UpdateService
 
         Directory.CreateDirectory(targetDirectory);
 
-        var packageUrl = new Uri($"{UpdateBaseUrl}/{ToolName}/{manifest.File}");
+        var packageUrl = new Uri($"{BaseUrl}/{ToolName}/{manifest.File}");
 
         await using (var remoteStream = await _httpClient.GetStreamAsync(packageUrl, cancellationToken).ConfigureAwait(false))
         await using (var localStream = File.Create(packagePath))
