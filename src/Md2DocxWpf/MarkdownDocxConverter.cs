@@ -385,7 +385,7 @@ public sealed class MarkdownDocxConverter
                 new Justification { Val = JustificationValues.Center }),
             new Run(
                 CreateRunProperties(bold: false, italic: false, code: false, colorHex: null, options: new ConverterOptions(), fontSize: "18"),
-                new Text("第 ")),
+                new Text("第 ") { Space = SpaceProcessingModeValues.Preserve }),
             new Run(
                 new FieldChar { FieldCharType = FieldCharValues.Begin }),
             new Run(
@@ -394,7 +394,7 @@ public sealed class MarkdownDocxConverter
                 new FieldChar { FieldCharType = FieldCharValues.End }),
             new Run(
                 CreateRunProperties(bold: false, italic: false, code: false, colorHex: null, options: new ConverterOptions(), fontSize: "18"),
-                new Text(" 页")));
+                new Text(" 页") { Space = SpaceProcessingModeValues.Preserve }));
 
         footerPart.Footer = new Footer(paragraph);
 
@@ -608,7 +608,18 @@ public sealed class MarkdownDocxConverter
             end++;
         }
 
-        var content = string.Join("\n", codeLines);
+        var run = new Run(
+            CreateRunProperties(bold: false, italic: false, code: true, colorHex: null, options: new ConverterOptions(), fontSize: "24"));
+        for (var index = 0; index < codeLines.Count; index++)
+        {
+            if (index > 0)
+            {
+                run.Append(new Break());
+            }
+
+            run.Append(new Text(codeLines[index]) { Space = SpaceProcessingModeValues.Preserve });
+        }
+
         var paragraph = new Paragraph(
             new ParagraphProperties(
                 new Shading { Fill = "F5F7FA", Val = ShadingPatternValues.Clear },
@@ -620,9 +631,7 @@ public sealed class MarkdownDocxConverter
                     LineRule = LineSpacingRuleValues.Auto
                 },
                 new Indentation { Left = "420" }),
-            new Run(
-                CreateRunProperties(bold: false, italic: false, code: true, colorHex: null, options: new ConverterOptions(), fontSize: "24"),
-                new Text(content) { Space = SpaceProcessingModeValues.Preserve }));
+            run);
 
         body.Append(paragraph);
         return Math.Min(end + 1, lines.Length);
@@ -778,7 +787,7 @@ public sealed class MarkdownDocxConverter
                 paragraphProperties,
                 new Run(
                     CreateRunProperties(bold: false, italic: false, code: false, colorHex: null, options: new ConverterOptions(), fontSize: "24"),
-                    new Text(prefix)));
+                    new Text(prefix) { Space = SpaceProcessingModeValues.Preserve }));
 
             foreach (var inline in BuildInlineElements(mainPart, content, defaultBold: false, fixedColorHex: null, options))
             {

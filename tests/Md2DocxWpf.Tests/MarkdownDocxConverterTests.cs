@@ -67,6 +67,14 @@ public sealed class MarkdownDocxConverterTests : IDisposable
         Assert.Equal("Consolas", runs.Single(r => r.InnerText == "代码").RunProperties!.RunFonts!.Ascii!.Value);
         Assert.NotNull(runs.Single(r => r.InnerText == "引用").RunProperties!.Italic);
 
+        var codeRun = paragraphs.Single(p => TextOf(p).StartsWith("line one", StringComparison.Ordinal)).Elements<Run>().Single();
+        Assert.Collection(
+            codeRun.ChildElements.Skip(1),
+            text => Assert.Equal("line one", ((Text)text).Text),
+            lineBreak => Assert.IsType<Break>(lineBreak),
+            text => Assert.Equal("line two", ((Text)text).Text));
+        Assert.Equal(SpaceProcessingModeValues.Preserve, body.Descendants<Text>().Single(t => t.Text == "1. ").Space!.Value);
+
         var hyperlink = Assert.Single(body.Descendants<Hyperlink>());
         Assert.Equal("链接", hyperlink.InnerText);
         Assert.Equal(new Uri("https://example.com/a"), mainPart.HyperlinkRelationships.Single(r => r.Id == hyperlink.Id).Uri);
@@ -82,7 +90,9 @@ public sealed class MarkdownDocxConverterTests : IDisposable
         Assert.Contains(paragraphs, p => TextOf(p) == "[图片未找到] missing.png");
 
         Assert.Equal("内部文档", mainPart.HeaderParts.Single().Header!.InnerText);
-        Assert.Contains(mainPart.FooterParts.Single().Footer!.Descendants<FieldCode>(), code => code.Text.Trim() == "PAGE");
+        var footer = mainPart.FooterParts.Single().Footer!;
+        Assert.Contains(footer.Descendants<FieldCode>(), code => code.Text.Trim() == "PAGE");
+        Assert.Equal(SpaceProcessingModeValues.Preserve, footer.Descendants<Text>().Single(t => t.Text == "第 ").Space!.Value);
     }
 
     [Fact]
