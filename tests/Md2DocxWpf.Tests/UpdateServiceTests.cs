@@ -47,25 +47,25 @@ public sealed class UpdateServiceTests : IDisposable
     [Fact]
     public async Task StartupCheck_PreparesNewerVersion_ThenMarkerGoesStaleOnceUpToDate()
     {
-        SetLocalVersion("1.0.0");
+        SetLocalVersion("1.0.9");
         Publish(Zip(("app.txt", "new app"), ("lib/helper.txt", "helper")));
         var service = UpdateService.CreateDefault();
 
         var result = await service.CheckAndPrepareUpdateAsync();
 
         Assert.Equal(UpdateCheckStatus.UpdatePrepared, result.Status);
-        Assert.Equal("1.0.0", result.LocalVersion);
-        var payload = Path.Combine(ToolDirectory, "updates", "1.0.1", "payload");
+        Assert.Equal("1.0.9", result.LocalVersion);
+        var payload = Path.Combine(ToolDirectory, "updates", "1.0.10", "payload");
         Assert.Equal(payload, result.PendingUpdate!.ExtractedDirectory);
         Assert.Equal("new app", File.ReadAllText(Path.Combine(payload, "app.txt")));
         Assert.Equal("helper", File.ReadAllText(Path.Combine(payload, "lib", "helper.txt")));
         Assert.True(File.Exists(PendingFile));
 
         Assert.True(service.TryGetPendingUpdate(out var pending));
-        Assert.Equal("1.0.1", pending.Version);
+        Assert.Equal("1.0.10", pending.Version);
         Assert.Equal(payload, pending.ExtractedDirectory);
 
-        SetLocalVersion("1.0.1");
+        SetLocalVersion("1.0.10");
         _requested.Clear();
 
         var upToDate = await service.CheckAndPrepareUpdateAsync();
@@ -81,19 +81,22 @@ public sealed class UpdateServiceTests : IDisposable
     [InlineData("other tool")]
     [InlineData("file off the pattern")]
     [InlineData("entry escapes its folder")]
+    [InlineData("version leaves the updates folder")]
     public async Task StartupCheck_RefusesBadPackage_AndLeavesNoPendingUpdate(string fault)
     {
         SetLocalVersion("1.0.0");
         Publish(
             fault == "entry escapes its folder" ? Zip(("../x", "outside")) : Zip(("app.txt", "new app")),
             tool: fault == "other tool" ? "other-tool" : "markdown-to-docx",
-            file: fault == "file off the pattern" ? "markdown-to-docx-1.0.1.zip" : "markdown-to-docx_1.0.1.zip",
+            version: fault == "version leaves the updates folder" ? "1.0.10/../../x" : "1.0.10",
+            file: fault == "file off the pattern" ? "markdown-to-docx-1.0.10.zip" : null,
             sha256: fault == "wrong sha256" ? new string('0', 64) : null);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateService.CreateDefault().CheckAndPrepareUpdateAsync());
 
         Assert.False(File.Exists(PendingFile));
-        Assert.False(File.Exists(Path.Combine(ToolDirectory, "updates", "1.0.1", "x")));
+        Assert.False(File.Exists(Path.Combine(ToolDirectory, "updates", "1.0.10", "x")));
+        Assert.False(Directory.Exists(Path.Combine(ToolDirectory, "x")));
     }
 
     private void SetLocalVersion(string version)
@@ -105,14 +108,16 @@ public sealed class UpdateServiceTests : IDisposable
     private void Publish(
         byte[] package,
         string tool = "markdown-to-docx",
-        string file = "markdown-to-docx_1.0.1.zip",
+        string version = "1.0.10",
+        string? file = null,
         string? sha256 = null)
     {
+        file ??= $"markdown-to-docx_{version}.zip";
         _served[$"/markdown-to-docx/{file}"] = package;
         _served["/markdown-to-docx/latest.json"] = JsonSerializer.SerializeToUtf8Bytes(new
         {
             tool,
-            version = "1.0.1",
+            version,
             file,
             sha256 = sha256 ?? System.Convert.ToHexString(SHA256.HashData(package)).ToLowerInvariant()
         });

@@ -74,7 +74,7 @@ public sealed class UpdateService
         var manifest = await DownloadManifestAsync(cancellationToken).ConfigureAwait(false);
         ValidateManifest(manifest);
 
-        if (string.CompareOrdinal(manifest.Version, localVersion) <= 0)
+        if (CompareVersions(manifest.Version, localVersion) <= 0)
         {
             WriteLog($"Already up to date. local={localVersion}, remote={manifest.Version}");
             return new UpdateCheckResult
@@ -118,7 +118,7 @@ public sealed class UpdateService
             }
 
             var currentVersion = CurrentVersion;
-            if (string.CompareOrdinal(pending.Version, currentVersion) <= 0)
+            if (CompareVersions(pending.Version, currentVersion) <= 0)
             {
                 File.Delete(PendingFilePath);
                 WriteLog($"Removed stale pending update. pending={pending.Version}, local={currentVersion}");
@@ -202,6 +202,11 @@ public sealed class UpdateService
     private async Task<PendingUpdate> DownloadVerifyAndExtractAsync(UpdateManifest manifest, CancellationToken cancellationToken)
     {
         var targetDirectory = Path.Combine(UpdatesDirectory, manifest.Version);
+        if (!string.Equals(Path.GetDirectoryName(Path.GetFullPath(targetDirectory)), Path.GetFullPath(UpdatesDirectory), StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidOperationException($"latest.json version 字段包含非法路径: {manifest.Version}");
+        }
+
         var packagePath = Path.Combine(targetDirectory, manifest.File);
         var payloadDirectory = Path.Combine(targetDirectory, "payload");
         var payloadTempDirectory = Path.Combine(targetDirectory, "payload.tmp");
@@ -307,6 +312,13 @@ public sealed class UpdateService
         {
             throw new InvalidOperationException("latest.json sha256 字段必须是 64 位十六进制字符串。");
         }
+    }
+
+    private static int CompareVersions(string left, string right)
+    {
+        return Version.TryParse(left, out var leftVersion) && Version.TryParse(right, out var rightVersion)
+            ? leftVersion.CompareTo(rightVersion)
+            : string.CompareOrdinal(left, right);
     }
 
     private static string ComputeSha256(string filePath)
