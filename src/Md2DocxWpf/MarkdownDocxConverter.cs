@@ -51,7 +51,7 @@ public sealed class MarkdownDocxConverter
         }
         var body = (mainPart.Document ??= new Document(new Body())).Body ?? (mainPart.Document.Body = new Body());
 
-        var skipCoverHeadingIndex = (int?)null;
+        int? skipCoverHeadingIndex = null;
         if (options.CoverPage)
         {
             for (var i = 0; i < markdown.Length; i++)
@@ -246,7 +246,7 @@ public sealed class MarkdownDocxConverter
     {
         var stylesPart = mainPart.StyleDefinitionsPart;
         var styles = stylesPart?.Styles;
-        if (stylesPart is null || styles is null || StyleExists(stylesPart.Styles!, styleMap.TableTextStyleId))
+        if (stylesPart is null || styles is null || StyleExists(styles, styleMap.TableTextStyleId))
         {
             return;
         }
@@ -264,7 +264,7 @@ public sealed class MarkdownDocxConverter
             new SpacingBetweenLines { Before = "0", After = "0", Line = "240", LineRule = LineSpacingRuleValues.Auto }));
         style.Append(new StyleRunProperties(
             new FontSize { Val = "21" }));
-        stylesPart.Styles!.Append(style);
+        styles.Append(style);
     }
 
     private static bool StyleExists(Styles styles, string styleId)
@@ -415,8 +415,6 @@ public sealed class MarkdownDocxConverter
         ConverterOptions options,
         StyleMap styleMap)
     {
-        var headingColor = options.AccentHex;
-
         var paragraphProperties = new ParagraphProperties(
             new ParagraphStyleId { Val = styleMap.HeadingStyleIds[level] });
 
@@ -439,7 +437,7 @@ public sealed class MarkdownDocxConverter
         }
 
         var paragraph = new Paragraph(paragraphProperties);
-        var runColorHex = styleMap.FromTemplate ? null : (options.BlueHeading ? headingColor : "000000");
+        var runColorHex = styleMap.FromTemplate ? null : (options.BlueHeading ? options.AccentHex : "000000");
 
         foreach (var element in BuildInlineElements(mainPart, text, !styleMap.FromTemplate, runColorHex, options))
         {
@@ -579,17 +577,16 @@ public sealed class MarkdownDocxConverter
                 new Text("目录")));
         body.Append(title);
 
-        var tocRun1 = new Run(
-            new FieldChar { FieldCharType = FieldCharValues.Begin });
-        var tocRun2 = new Run(
-            new FieldCode(" TOC \\o \"1-3\" \\h \\z \\u ") { Space = SpaceProcessingModeValues.Preserve });
-        var tocRun3 = new Run(
-            new FieldChar { FieldCharType = FieldCharValues.Separate });
-        var tocRun4 = new Run(new Text("在 Word 中右键目录并选择“更新域”以生成页码。"));
-        var tocRun5 = new Run(
-            new FieldChar { FieldCharType = FieldCharValues.End });
-
-        var tocParagraph = new Paragraph(tocRun1, tocRun2, tocRun3, tocRun4, tocRun5);
+        var tocParagraph = new Paragraph(
+            new Run(
+                new FieldChar { FieldCharType = FieldCharValues.Begin }),
+            new Run(
+                new FieldCode(" TOC \\o \"1-3\" \\h \\z \\u ") { Space = SpaceProcessingModeValues.Preserve }),
+            new Run(
+                new FieldChar { FieldCharType = FieldCharValues.Separate }),
+            new Run(new Text("在 Word 中右键目录并选择“更新域”以生成页码。")),
+            new Run(
+                new FieldChar { FieldCharType = FieldCharValues.End }));
 
         body.Append(tocParagraph);
         body.Append(
